@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using SolreRa.Core.Tools;
+using Windows.ApplicationModel.DataTransfer;
+
+namespace SolreRa.App.Admin;
+
+/// <summary>Journal des actions : qui a fait quoi, quand, et la décision — filtrable et exportable, sans quitter l'application.</summary>
+public sealed partial class AuditView : UserControl
+{
+    private const string All = "Tous";
+    private readonly AdminContext _ctx;
+    private bool _ready;
+    private List<AuditRow> _rows = [];
+
+    public AuditView(AdminContext ctx)
+    {
+        _ctx = ctx;
+        InitializeComponent();
+
+        ToolFilter.ItemsSource = new[] { All }
+            .Concat(ToolCatalog.All().Select(t => t.Name).OrderBy(n => n))
+            .Concat(["policy.set"])
+            .ToList();
+        DecisionFilter.ItemsSource = new[] { All, "auto", "approuvé", "refus", "erreur" };
+        OriginFilter.ItemsSource = new[] { All, "app", "web", "mcp", "relais" };
+        ToolFilter.SelectedIndex = DecisionFilter.SelectedIndex = OriginFilter.SelectedIndex = 0;
+        Loaded += async (_, _) => { _ready = true; await LoadAsync(); };
+    }
+
+    private async Task LoadAsync()
+    {
+        // Any failed call or non-array result returns early and keeps the previous rows and list
+        // as they are, so a failed refresh leaves the journal on screen.
+        if (await _ctx.TryAsync(() => _ctx.Agent.InvokeAsync("audit.query", new { pin = _ctx.Pin, limit = 2000 })) is not JsonArray rows) return;
+        _rows = rows.Where(r => r is not null).Select(r => new AuditRow(r!)).ToList();
+        Apply();
+    }
+
+    private void Apply()
+    {
+        var tool = Fn(ToolFilter);
+        var decision = Fn(DecisionFilter);
+        var origin = Fn(OriginFilter);
+        // Decision and origin match by prefix, ignoring case, so "refus" also keeps longer values
+        // that begin with it; the tool must match exactly.
+        var shown = _rows.Where(r => (tool is null || r.Tool == tool)
+                                     && (decision is null || r.Decision.StartsWith(decision, StringComparison.OrdinalIgnoreCase))
+                                     && (origin is null || r.Origin.StartsWith(origin, StringComparison.OrdinalIgnoreCase)))
+                         .Take(500).ToList();
+        Entries.ItemsSource = shown;
+        var refused = shown.Count(r => r.Decision.StartsWith("refus"));
+        Summary.Text = $"{shown.Count} entrée(s) affichée(s) sur {_rows.Count} · {refused} refus.";
+    }
+
+    /// <summary>
+    /// SelectionChanged fires while the constructor sets the first indexes; _ready stays false
+    /// until Loaded, so those events never filter an empty list.
+    /// </summary>
+    private void OnFilter(object sender, SelectionChangedEventArgs e) { if (_ready) Apply(); }
+    private async void OnRefresh(object sender, RoutedEventArgs e) { await LoadAsync(); _ctx.Toast("Journal actualisé."); }
+
+    private void OnClearFilters(object sender, RoutedEventArgs e)
+    {
+        ToolFilter.SelectedIndex = DecisionFilter.SelectedIndex = OriginFilter.SelectedIndex = 0;
+    }
+
+    private void OnCopy(object sender, RoutedEventArgs e)
+    {
+        // Copies only what is shown, after filters and the 500 cap; with no items set yet, only
+        // the header line is copied.
+        var lines = (Entries.ItemsSource as IEnumerable<AuditRow> ?? []).Select(r =>
+            string.Join('\t', r.Time, r.Tool, r.Decision, r.Origin, r.Profile, r.Duration, r.Arguments, r.Detail));
+        var package = new DataPackage();
+        package.SetText("heure\toutil\tdécision\torigine\tprofil\tdurée\targuments\tdétail\n" + string.Join('\n', lines));
+        Clipboard.SetContent(package);
+        _ctx.Toast("Entrées copiées : colle-les dans un tableur.");
+    }
+
+    /// <summary>
+    /// Null means no filter: the "Tous" entry or no selection.
+    /// </summary>
+    private static string? Fn(ComboBox c) => c.SelectedItem is string s && s != All ? s : null;
+}
