@@ -373,3 +373,36 @@ public sealed class ProcessListTool : ITool
              "description":"Nombre maximum de processus"}},"additionalProperties":false}
             """);
 }
+
+/// <summary>Appareils branchés sur le PC (clavier, souris, USB, son…), groupés par type.</summary>
+public sealed class DevicesListTool : ITool
+{
+    public string Name => "devices.list";
+    public string Description => "Appareils branchés sur l'ordinateur (clavier, souris, clés USB, son, écrans…), groupés par type.";
+    public RiskLevel Risk => RiskLevel.Low;
+
+    public Task<ToolResult> ExecuteAsync(JsonObject args, ToolContext context, CancellationToken ct)
+        => Task.Run(() =>
+        {
+            var rows = Wmi.Query("SELECT Name, PNPClass, Manufacturer, Status FROM Win32_PnPEntity",
+                                 "Name", "PNPClass", "Manufacturer", "Status")
+                .Where(r => Wmi.Node(r["Name"]) is not null)
+                .ToList();
+            var data = new JsonArray(rows.Select(r => (JsonNode?)new JsonObject
+            {
+                ["name"] = Wmi.Node(r["Name"]),
+                ["class"] = Wmi.Node(r["PNPClass"]),
+                ["manufacturer"] = Wmi.Node(r["Manufacturer"]),
+                ["status"] = Wmi.Node(r["Status"])
+            }).ToArray());
+
+            var sb = new StringBuilder($"{rows.Count} appareils.\n");
+            // Un appareil sans classe est rangé dans « Autre » ; les groupes les plus fournis d'abord.
+            foreach (var g in rows.GroupBy(r => Wmi.Node(r["PNPClass"])?.ToString() ?? "Autre").OrderByDescending(g => g.Count()))
+                sb.AppendLine($"{g.Key} ({g.Count()}) : {string.Join(", ", g.Select(r => Wmi.Node(r["Name"])).Distinct().Take(10))}");
+            return ToolResult.Ok(sb.ToString().TrimEnd(), data);
+        }, ct);
+
+    public System.Text.Json.JsonElement InputSchema { get; } =
+        Args.Schema("""{"type":"object","properties":{},"additionalProperties":false}""");
+}
