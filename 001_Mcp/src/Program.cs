@@ -56,7 +56,7 @@ public class Program
                 await RunStdioAsync(options, local);
                 return 0;
             default:
-                Console.Error.WriteLine("Usage : SolreRa.Mcp [stdio|http|token] [--local]");
+                Console.Error.WriteLine("Usage : SolreRa.Mcp [stdio|http|token|hook] [--local]");
                 return 2;
         }
     }
@@ -204,7 +204,7 @@ public class Program
                 {
                     Name = d.Name,
                     Description = d.Description +
-                        (d.Level == SolreRa.Core.Policy.PolicyLevel.RequiresApproval
+                        (d.Level == SolreRa.Core.Policy.PolicyLevel.Approbation
                             ? " (Demande l'accord du parent : la réponse peut prendre du temps.)"
                             : ""),
                     InputSchema = d.InputSchema,
