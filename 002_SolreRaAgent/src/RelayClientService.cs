@@ -54,7 +54,7 @@ public sealed class RelayClientService : BackgroundService
         _state.RelayConfigChanged += () => _configChanged.TrySetResult();
 
         // Profil actif changé → mise à jour immédiate du serveur sans attendre un événement du relais.
-        _state.Policy.Changed += _ => _ = SendHeartbeatAsync();
+        _state.Policy.Changed += d => _ = SendHeartbeatAsync();
 
         // Fire and forget: the store raises these synchronously, and the send must not hold it.
         _state.Approvals.Requested += r => _ = SendAsync("ApprovalRequest", ToMessage(r));
