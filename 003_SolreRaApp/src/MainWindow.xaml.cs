@@ -136,12 +136,12 @@ public sealed partial class MainWindow : Window
     public void OnApprovalsChanged(JsonNode? p)
     {
         var pending = p?["pending"] as JsonArray;
-        // An "added" entry means a new request, whatever else is present. Otherwise a "closed"
+        // An "added" entry means a new request, whatever else is present. Otherwise a "removed"
         // entry is mapped from "approved": true gives approved, false gives refused, and missing
         // or null gives expired. With neither entry the state is unchanged.
         var change = p?["added"] is not null
             ? "en attente"
-            : (p?["closed"] is null ? "inchangé" : p?["approved"]?.GetValue<bool?>() switch { true => "approuvée", false => "refusée", null => "expirée" });
+            : (p?["removed"] is null ? "inchangé" : p?["approved"]?.GetValue<bool?>() switch { true => "approuvée", false => "refusée", null => "expirée" });
         _bridge?.Emit("approval", new
         {
             pending = pending?.Count ?? 0,

@@ -105,7 +105,7 @@ public sealed partial class AdminWindow : Window
                     GateError.Text = "Les deux codes ne sont pas identiques.";
                     return;
                 }
-                await _agent.InvokeAsync("admin.setPin", new { pin });
+                await _agent.InvokeAsync("admin.setPin", new { newPin = pin });
             }
             else
             {

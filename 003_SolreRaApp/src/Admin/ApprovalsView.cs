@@ -78,7 +78,7 @@ public sealed partial class ApprovalsView : UserControl
     private async Task LoadHistoryAsync()
     {
         var rows = await _ctx.TryAsync(() => _ctx.Agent.InvokeAsync("audit.query",
-            new { pin = _ctx.Pin, max = 300 })) as JsonArray ?? [];
+            new { pin = _ctx.Pin, limit = 300 })) as JsonArray ?? [];
         var recent = rows.Where(r => r != null).Select(r => new AuditRow(r!))
             .Where(r => r.Decision.StartsWith("approuvé") || r.Decision.StartsWith("refus ("))
             .Take(8).ToList();

@@ -25,7 +25,7 @@ public sealed partial class AuditView : UserControl
 
         ToolFilter.ItemsSource = new[] { All }
             .Concat(ToolCatalog.All().Select(t => t.Name).OrderBy(n => n))
-            .Concat(["policy.set"])
+            .Concat(["policy.set", "claude.guard"])
             .ToList();
         DecisionFilter.ItemsSource = new[] { All, "auto", "approuvé", "refus", "erreur" };
         OriginFilter.ItemsSource = new[] { All, "app", "web", "mcp", "relais" };
@@ -47,11 +47,13 @@ public sealed partial class AuditView : UserControl
         var tool = Fn(ToolFilter);
         var decision = Fn(DecisionFilter);
         var origin = Fn(OriginFilter);
-        // Decision and origin match by prefix, ignoring case, so "refus" also keeps longer values
-        // that begin with it; the tool must match exactly.
+        // Decision matches by prefix, ignoring case, so "refus" also keeps longer values that begin
+        // with it. Origin matches one of its parts: the Agent writes the client kind, then the origin
+        // it asked for ("app:web", "mcp:claude"), so "web" finds "app:web" and "app" finds all three
+        // of "app", "app:web" and "app:terminal". The tool must match exactly.
         var shown = _rows.Where(r => (tool is null || r.Tool == tool)
                                      && (decision is null || r.Decision.StartsWith(decision, StringComparison.OrdinalIgnoreCase))
-                                     && (origin is null || r.Origin.StartsWith(origin, StringComparison.OrdinalIgnoreCase)))
+                                     && (origin is null || r.Origin.Split(':').Contains(origin, StringComparer.OrdinalIgnoreCase)))
                          .Take(500).ToList();
         Entries.ItemsSource = shown;
         var refused = shown.Count(r => r.Decision.StartsWith("refus"));

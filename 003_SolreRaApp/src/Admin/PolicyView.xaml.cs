@@ -1,4 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
 using SolreRa.Core.Configuration;
 using SolreRa.Core.Policy;
 using SolreRa.Core.Tools;
@@ -10,47 +9,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace SolreRa.App.Admin;
-
-/// <summary>Ligne éditable d'un outil.</summary>
-public sealed partial class ToolRuleItem : ObservableObject
-{
-    public string Name { get; init; } = "";
-    public string Description { get; init; } = "";
-    public int LevelIndex { get => field; set => SetProperty(ref field, value); }
-    /// <summary>
-    /// Depends on the combo box order Autorisé, Sur approbation, Interdit matching the PolicyLevel
-    /// numbering.
-    /// </summary>
-    public PolicyLevel Level => (PolicyLevel)LevelIndex;
-}
-
-/// <summary>Ligne éditable d'une commande (ex. npm).</summary>
-public sealed partial class CommandRuleItem : ObservableObject
-{
-    public string Name { get; init; } = "";
-    /// <summary>Règle d'origine : on la complète, sinon les champs avancés (timeout, variables,
-    /// affichages…) seraient effacés par la moindre modification et le moteur retomberait sur ses
-    /// valeurs par défaut.</summary>
-    public CommandRule Original { get; init; } = new();
-    public int LevelIndex { get => field; set => SetProperty(ref field, value); }
-    public string Subcommands { get => field; set => SetProperty(ref field, value); }
-
-    /// <summary>
-    /// Only the level and subcommands come from the screen; every other field is copied from
-    /// Original so an edit keeps the advanced settings.
-    /// </summary>
-    public CommandRule ToRule() => new()
-    {
-        Level = (PolicyLevel)LevelIndex,
-        Subcommands = (Subcommands ?? "").Split([',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList(),
-        MaxWaitSeconds = Original.MaxWaitSeconds,
-        InheritEnvironment = Original.InheritEnvironment,
-        Variables = Original.Variables,
-        Display = Original.Display,
-        AllowNetwork = Original.AllowNetwork,
-        Interactive = Original.Interactive
-    };
-}
 
 public sealed partial class PolicyView : UserControl
 {
@@ -109,7 +67,7 @@ public sealed partial class PolicyView : UserControl
             {
                 Name = tool,
                 Description = text,
-                LevelIndex = profile.Tools.TryGetValue(tool, out var lv) ? (int)lv : (int)PolicyLevel.Forbidden
+                LevelIndex = profile.Tools.TryGetValue(tool, out var lv) ? (int)lv : (int)PolicyLevel.Interdit
             });
 
         _commands.Clear();
@@ -130,7 +88,7 @@ public sealed partial class PolicyView : UserControl
         var profile = _doc.Profiles[_edited];
         // Forbidden tools are left out of the saved map; on reload a tool missing from the map
         // shows as forbidden, so both mean the same.
-        profile.Tools = _tools.Where(t => t.Level != PolicyLevel.Forbidden)
+        profile.Tools = _tools.Where(t => t.Level != PolicyLevel.Interdit)
                               .ToDictionary(t => t.Name, t => t.Level, StringComparer.OrdinalIgnoreCase);
         profile.Commands = _commands.ToDictionary(c => c.Name, c => c.ToRule(), StringComparer.OrdinalIgnoreCase);
     }
@@ -153,8 +111,8 @@ public sealed partial class PolicyView : UserControl
         // A duplicate name, compared ignoring case, is skipped without a message, matching the
         // case-insensitive map Collect builds.
         if (_commands.Any(c => c.Name.Equals(name, StringComparison.OrdinalIgnoreCase))) return;
-        // A new command starts at OnApproval with an empty rule.
-        _commands.Add(new CommandRuleItem { Name = name, Original = new CommandRule(), LevelIndex = (int)PolicyLevel.OnApproval });
+        // A new command starts at Approbation with an empty rule.
+        _commands.Add(new CommandRuleItem { Name = name, Original = new CommandRule(), LevelIndex = (int)PolicyLevel.Approbation });
         NewCommand.Text = "";
         _ctx.Toast($"« {name} » ajouté en mode approbation. Pense à enregistrer.", InfoBarSeverity.Informational);
     }
@@ -174,7 +132,7 @@ public sealed partial class PolicyView : UserControl
         // An empty NumberBox yields NaN, which falls back to 120 seconds; any other value is
         // truncated to whole seconds.
         _doc.ApprovalTimeoutSeconds = double.IsNaN(Timeout.Value) ? 120 : (int)Timeout.Value;
-        if (await _ctx.TryAsync(() => _ctx.Agent.InvokeAsync("policy.set", new { policy = _doc, pin = _ctx.Pin })) is not null)
+        if (await _ctx.TryAsync(() => _ctx.Agent.InvokeAsync("policy.set", new { document = _doc, pin = _ctx.Pin })) is not null)
             _ctx.Toast($"Règles enregistrées. Profil actif : {_doc.ActiveProfile}.", InfoBarSeverity.Success);
     }
 

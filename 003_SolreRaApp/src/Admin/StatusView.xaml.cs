@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using SolreRa.App.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Shapes;
 using Windows.ApplicationModel.DataTransfer;
 
 namespace SolreRa.App.Admin;
@@ -36,7 +35,7 @@ public sealed partial class StatusView : UserControl
         bool agentUp = status is not null;
         AgentDot.Fill = Brushes.Get(agentUp ? "MhGreenBrush" : "MhRedBrush");
         AgentText.Text = agentUp
-            ? $"Version {status!["agentVersion"]} · compte {status["agentUser"]}\nNon élevé · profil {status["activeProfile"]}\n{status["pendingApprovals"]} demande(s) en attente"
+            ? $"Version {status!["version"]} · compte {status["user"]}\nNon élevé · profil {status["profile"]}\n{status["pendingApprovals"]} demande(s) en attente"
             : "Arrêté. Lance la tâche planifiée « SolreRa Agent » (voir README).";
 
         // Falls back to port 8799 when settings could not be read or have no port.
@@ -64,7 +63,7 @@ public sealed partial class StatusView : UserControl
         RelayUrl.Text = settings["relayUrl"]?.GetValue<string>() ?? "";
         DeviceId.Text = settings["deviceId"]?.GetValue<string>() ?? "";
         _workspace = settings["workspace"]?.GetValue<string>() ?? "";
-        DeviceKeyState.Text = (settings["deviceKeyConfigured"]?.GetValue<bool>() ?? false)
+        DeviceKeyState.Text = (settings["hasDeviceKey"]?.GetValue<bool>() ?? false)
             ? "Une clé d'appareil est enregistrée (chiffrée par DPAPI)."
             : "Aucune clé d'appareil : le relais ne peut pas se connecter.";
     }
@@ -135,7 +134,7 @@ public sealed partial class StatusView : UserControl
             new { _ctx.Pin, serverUrl = ServerUrl.Text, localUrl = LocalUrl.Text, useLocal = UseLocal.IsOn }));
         if (a is null) return;
         var r = await _ctx.TryAsync(() => _ctx.Agent.InvokeAsync("relay.configure",
-            new { _ctx.Pin, relayUrl = RelayUrl.Text.Trim(), deviceId = DeviceId.Text.Trim(),
+            new { _ctx.Pin, url = RelayUrl.Text.Trim(), deviceId = DeviceId.Text.Trim(),
                   deviceKey = string.IsNullOrEmpty(DeviceKey.Password) ? null : DeviceKey.Password }));
         if (r is null) return;
         // Secrets are cleared only after their call succeeds, so a retry after a failure sends
@@ -143,7 +142,7 @@ public sealed partial class StatusView : UserControl
         DeviceKey.Password = "";
         var c = await _ctx.TryAsync(() => _ctx.Agent.InvokeAsync("claude.configure",
             new { _ctx.Pin, apiKey = string.IsNullOrEmpty(ClaudeKey.Password) ? null : ClaudeKey.Password,
-                  monthlyLimitEur = double.IsNaN(ClaudeLimit.Value) ? (double?)null : ClaudeLimit.Value,
+                  limitEur = double.IsNaN(ClaudeLimit.Value) ? (double?)null : ClaudeLimit.Value,
                   model = ClaudeModel.SelectedItem as string }));
         if (c is null) return;
         ClaudeKey.Password = "";
