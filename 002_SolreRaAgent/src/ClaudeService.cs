@@ -355,9 +355,7 @@ public sealed class ClaudeService : IClaudeRunner, IDisposable
     private JsonRpcConnection? ConfirmConnection(string cwd)
     {
         var full = cwd.Length > 0 ? Path.TrimEndingDirectorySeparator(Path.GetFullPath(cwd)) : "";
-        var cmp = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
-        return _sessions.Values.FirstOrDefault(s => full.Equals(s.Dir, cmp)
-                   || full.StartsWith(s.Dir + Path.DirectorySeparatorChar, cmp))?.Conn
+        return _sessions.Values.FirstOrDefault(s => new WorkspaceGuard(s.Dir).IsInside(full))?.Conn
                ?? _state.Clients.FirstOrDefault(c => c.Value == "app").Key;
     }
 

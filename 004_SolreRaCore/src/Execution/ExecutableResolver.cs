@@ -1,3 +1,5 @@
+using SolreRa.Core.Security;
+
 namespace SolreRa.Core.Execution;
 
 /// <summary>Trouve un programme dans le PATH (avec PATHEXT sous Windows), jamais dans l'atelier.</summary>
@@ -9,7 +11,7 @@ public static class ExecutableResolver
         var extensions = OperatingSystem.IsWindows()
             ? [.. (Environment.GetEnvironmentVariable("PATHEXT") ?? ".COM;.EXE;.BAT;.CMD").Split(';', StringSplitOptions.RemoveEmptyEntries)]
             : new[] { "" };
-        var workspace = workspaceRoot is null ? null : Path.TrimEndingDirectorySeparator(Path.GetFullPath(workspaceRoot));
+        var workspace = workspaceRoot is null ? null : new WorkspaceGuard(workspaceRoot);
         foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
             // Un dossier relatif (« . ») dépendrait du dossier courant : ignoré.
@@ -19,17 +21,11 @@ public static class ExecutableResolver
                 var candidate = Path.GetFullPath(Path.Combine(dir, name + ext));
                 if (!File.Exists(candidate) || (!OperatingSystem.IsWindows() && !IsExecutable(candidate))) continue;
                 var real = new FileInfo(candidate).ResolveLinkTarget(returnFinalTarget: true)?.FullName ?? candidate;
-                if (workspace is not null && (IsUnder(candidate, workspace) || IsUnder(real, workspace))) continue;
+                if (workspace is not null && (workspace.IsInside(candidate) || workspace.IsInside(real))) continue;
                 return candidate;
             }
         }
         return null;
-    }
-
-    private static bool IsUnder(string path, string root)
-    {
-        var cmp = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
-        return path.Equals(root, cmp) || path.StartsWith(root + Path.DirectorySeparatorChar, cmp);
     }
 
     private static bool IsExecutable(string path)

@@ -39,7 +39,8 @@ public sealed class WorkspaceGuard
     /// <summary>Chemin relatif à l'atelier ; "." pour la racine.</summary>
     public string Relative(string full) => Path.GetRelativePath(Root, full);
 
-    private bool IsInside(string path)
+    /// <summary>Vrai si le chemin complet est la racine ou en dessous (lien de la racine suivi).</summary>
+    public bool IsInside(string path)
         => path.Equals(Root, Cmp) || path.StartsWith(Root + Path.DirectorySeparatorChar, Cmp)
            || (RealPath(Root) is var realRoot && (path.Equals(realRoot, Cmp) || path.StartsWith(realRoot + Path.DirectorySeparatorChar, Cmp)));
 
