@@ -28,6 +28,7 @@ public static class ExecutableResolver
         return null;
     }
 
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     private static bool IsExecutable(string path)
         => (File.GetUnixFileMode(path) & (UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute)) != 0;
 }
