@@ -26,7 +26,8 @@ public sealed class AdminPin
 
     public bool IsConfigured => Read() is not null;
 
-    /// <summary>Vrai si le code est le bon ; un code faux compte un échec, même pendant le blocage.</summary>
+    /// <summary>Vrai si le code est le bon ; un code faux compte un échec. Pendant le blocage, tout
+    /// code est refusé sans compter d'échec.</summary>
     public bool Verify(string? pin)
     {
         lock (_gate)
