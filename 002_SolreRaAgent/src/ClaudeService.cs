@@ -127,7 +127,7 @@ public sealed class ClaudeService : IClaudeRunner, IDisposable
         return null;
     }
 
-    /// <summary>Ouvre une session du CLI dans dir ; ses messages deviennent des claude.event pour conn.</summary>
+    /// <summary>Ouvre une session du CLI dans dir ; ses messages deviennent des claude.event pour conn, et la session finit avec conn.</summary>
     public string StartSession(JsonRpcConnection conn, string dir)
     {
         if (Refusal(out var exe, out var key) is { } why) throw new InvalidOperationException(why);
@@ -137,6 +137,7 @@ public sealed class ClaudeService : IClaudeRunner, IDisposable
         process.BeginErrorReadLine();
         var session = new Session(Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(6)), conn, Path.GetFullPath(dir), process);
         _sessions[session.Id] = session;
+        conn.Closed += () => StopSession(session.Id);
         _ = Task.Run(() => PumpAsync(session));
         _log.LogInformation("Session Claude {Id} ouverte dans {Dir}", session.Id, dir);
         return session.Id;

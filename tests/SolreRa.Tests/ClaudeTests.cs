@@ -102,6 +102,26 @@ public sealed class ClaudeTests
     }
 
     [Fact]
+    public async Task A_closed_connection_ends_its_session_and_the_next_one_gets_the_confirmations()
+    {
+        await using var agent = await WithClaude();
+        var ended = new List<string>();
+        for (var i = 0; i < 3; i++)
+        {
+            var gone = await AgentPipeClient.ConnectAsync(agent.Home.Pipe, "app");
+            ended.Add((await gone.InvokeAsync("claude.start", new { project = "p" }))!["session"]!.GetValue<string>());
+            await gone.DisposeAsync();
+        }
+        var t = await Terminal.OpenAsync(agent);
+        t.Answers.Enqueue(new JsonObject { ["action"] = "explain", ["text"] = "ça liste les fichiers" });
+        var session = (await t.Conn.InvokeAsync("claude.start", new { project = "p" }))!["session"]!.GetValue<string>();
+        await t.SayAsync(session, "$ ls");
+        Assert.Single(t.Confirms);
+        foreach (var id in ended)
+            Assert.Equal(RpcError.InvalidParams, await Code(() => t.Conn.InvokeAsync("claude.send", new { session = id, text = "encore" })));
+    }
+
+    [Fact]
     public async Task The_guard_denies_forbidden_commands_asks_the_child_and_the_parent()
     {
         await using var agent = await WithClaude();
