@@ -12,8 +12,8 @@ namespace SolreRa.App;
 
 /// <summary>
 /// Le démarrage : les réglages du poste, le lien avec l'Agent, la fenêtre Torlafen, l'icône de la zone
-/// de notification (clic : montrer ou cacher Torlafen ; clic droit : le menu) et le raccourci global
-/// HostSettings.Hotkey, qui ouvre l'atelier.
+/// de notification (clic : montrer ou cacher Torlafen ; clic droit : le menu), le raccourci global
+/// HostSettings.Hotkey, qui ouvre l'atelier, et la touche de parole (espace, Torlafen au premier plan).
 /// </summary>
 public partial class App : Application
 {
@@ -46,6 +46,8 @@ public partial class App : Application
         Native.HookMessages(_hwnd, OnWindowMessage);
         Native.AddTrayIcon(_hwnd, TrayMessage, Icon, "Torlafen");
         Native.RegisterHotKey(_hwnd, HotkeyId, settings.Hotkey);
+        // Espace enfoncée, même quand la page a le focus ; le relâchement est suivi par OnTalkTick.
+        Native.HookKeyDown(_hwnd, 0x20, () => _main.DispatcherQueue.TryEnqueue(_main.TalkPressed));
 
         _agent.Start();
     }
@@ -135,10 +137,11 @@ public partial class App : Application
         }
     }
 
-    /// <summary>Le seul vrai arrêt : la fenêtre principale se laisse fermer, l'icône et le raccourci sont rendus.</summary>
+    /// <summary>Le seul vrai arrêt : la fenêtre principale se laisse fermer, l'icône, le raccourci et le crochet clavier sont rendus.</summary>
     private void Quit()
     {
         Native.UnregisterHotKey(_hwnd, HotkeyId);
+        Native.UnhookKeyDown();
         Native.RemoveTrayIcon(_hwnd);
         _main.AllowClose = true;
         Exit();

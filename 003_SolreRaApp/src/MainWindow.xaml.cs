@@ -8,7 +8,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.Web.WebView2.Core;
 using SolreRa.App.Services;
@@ -65,12 +64,6 @@ public sealed partial class MainWindow : Window
         _agent.ConnectionChanged += _ => DispatcherQueue.TryEnqueue(UpdateStatus);
         // WebView2 is set up once the visual tree has loaded, not in the constructor.
         Root.Loaded += async (_, _) => await InitWebAsync();
-        // Touche de parole : espace enfoncée dans la fenêtre (répétitions comprises, même déjà
-        // traitée) ; le relâchement est suivi par OnTalkTick.
-        Root.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler((_, e) =>
-        {
-            if (e.Key == global::Windows.System.VirtualKey.Space) TalkPressed();
-        }), handledEventsToo: true);
         UpdateStatus();
     }
 
