@@ -29,9 +29,17 @@ public static class AgentPipeClient
         // The read loop must be running before the hello call, or its reply would never be read.
         connection.Start();
         // The hello announces the client role and process id; if it fails or times out after 5
-        // seconds, the exception propagates without the connection being disposed here.
-        await connection.InvokeAsync("client.hello", new { kind = clientKind, pid = Environment.ProcessId },
-            TimeSpan.FromSeconds(5), ct).ConfigureAwait(false);
+        // seconds, the connection is disposed before the exception propagates.
+        try
+        {
+            await connection.InvokeAsync("client.hello", new { kind = clientKind, pid = Environment.ProcessId },
+                TimeSpan.FromSeconds(5), ct).ConfigureAwait(false);
+        }
+        catch (Exception)
+        {
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         return connection;
     }
 }
