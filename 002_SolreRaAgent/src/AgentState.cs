@@ -39,8 +39,7 @@ public sealed class AgentState : IDisposable
         Options = HostSettings.Load();
         // Writing the defaults on first run leaves a config file on disk that can be edited.
         if (!File.Exists(HostPaths.HostConfig)) Options.Save(); // écrit les réglages par défaut
-        Policy = new PolicyStore();
-        Policy.LoadFailed += e => _log.LogWarning("{Message}", e);
+        Policy = new PolicyStore(loadFailed: e => _log.LogWarning("{Message}", e));
         Policy.Changed += d => _log.LogInformation("Règles rechargées (profil actif : {Profile})", d.ActiveProfile);
         Approvals = new ApprovalBroker();
         Audit = new AuditLog();

@@ -18,9 +18,13 @@ public sealed class PolicyStore : IDisposable
     public event Action<PolicyDocument>? Changed;
     public event Action<string>? LoadFailed;
 
-    /// <summary>Chemin explicite = portable/tests. null = chemin par défaut.</summary>
-    public PolicyStore(string? path = null, bool watch = true)
+    /// <summary>
+    /// Chemin explicite = portable/tests. null = chemin par défaut. loadFailed est abonné à
+    /// LoadFailed avant la première lecture, dont il reçoit aussi l'erreur.
+    /// </summary>
+    public PolicyStore(string? path = null, bool watch = true, Action<string>? loadFailed = null)
     {
+        LoadFailed += loadFailed;
         _path = path ?? Configuration.HostPaths.Policy;
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         if (!File.Exists(_path))
