@@ -208,9 +208,13 @@ public sealed partial class TerminalWindow : Window
 
     private async void OnNewSession(object sender, RoutedEventArgs e)
     {
-        // The log is cleared and the UI unlocked even when no session was running.
+        // The log is cleared and the UI unlocked even when no session was running, or when the stop
+        // call fails.
         if (_session is not null)
-            await _agent.InvokeAsync("claude.stop", new { session = _session });
+        {
+            try { await _agent.InvokeAsync("claude.stop", new { session = _session }); }
+            catch (RpcException) { /* lien perdu : la session s'est arrêtée avec sa connexion */ }
+        }
         _session = null;
         Log.Children.Clear();
         Line(">_ Nouvelle session. Que veux-tu créer ?", color: "#FF39FF88");
@@ -219,18 +223,28 @@ public sealed partial class TerminalWindow : Window
 
     private async void OnStop(object sender, RoutedEventArgs e)
     {
-        if (_session is not null)
-            await _agent.InvokeAsync("claude.stop", new { session = _session });
+        if (_session is null) return;
+        try { await _agent.InvokeAsync("claude.stop", new { session = _session }); }
+        catch (RpcException ex) { Line("⚠ " + ex.Message, color: "#FFFF8AA0", mono: false); }
     }
 
     private async void OnOpenIde(object sender, RoutedEventArgs e)
     {
-        var r = await _agent.InvokeAsync("tools.call", new JsonObject
+        JsonNode? r;
+        try
         {
-            ["tool"] = "ide.open",
-            ["arguments"] = new JsonObject { ["path"] = ProjectBox.Text.Trim() },
-            ["origin"] = "terminal",
-        });
+            r = await _agent.InvokeAsync("tools.call", new JsonObject
+            {
+                ["tool"] = "ide.open",
+                ["arguments"] = new JsonObject { ["path"] = ProjectBox.Text.Trim() },
+                ["origin"] = "terminal",
+            });
+        }
+        catch (RpcException ex)
+        {
+            Line("⚠ " + ex.Message, color: "#FFFF8AA0", mono: false);
+            return;
+        }
         // Any status other than "ok", including no reply, shows the returned message as a warning.
         if (r?["status"]?.GetValue<string>() != "ok")
             Line("⚠ " + r?["message"], color: "#FFFF8AA0", mono: false);
