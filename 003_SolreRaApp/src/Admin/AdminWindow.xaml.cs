@@ -30,8 +30,8 @@ public sealed partial class AdminWindow : Window
         _ctx = new AdminContext(agent, () => _pin, ShowToast);
         _idle.Tick += (_, _) => Lock();
         // Clearing the held code on close means nothing can reuse it for agent calls after the
-        // window is gone.
-        Closed += (_, _) => _pin = "";
+        // window is gone; the idle timer stops with it so it never locks a closed window.
+        Closed += (_, _) => { _pin = ""; _idle.Stop(); };
         ((FrameworkElement)Content).Loaded += async (_, _) => await PrepareGateAsync();
         // Toute activité remet le compteur à zéro : on ne verrouille qu'au vrai repos.
         ((UIElement)Content).PointerMoved += (_, _) => RestartIdle();
@@ -158,6 +158,8 @@ public sealed partial class AdminWindow : Window
         // reachable while locked.
         Page.Content = null;
         _approvals = null;
+        // Without a selection, the next unlock's selection raises the navigation event again.
+        Nav.SelectedItem = null;
         Shell.Visibility = Visibility.Collapsed;
         Gate.Visibility = Visibility.Visible;
         _ = PrepareGateAsync();

@@ -33,13 +33,14 @@ public sealed partial class AuditView : UserControl
         Loaded += async (_, _) => { _ready = true; await LoadAsync(); };
     }
 
-    private async Task LoadAsync()
+    private async Task<bool> LoadAsync()
     {
-        // Any failed call or non-array result returns early and keeps the previous rows and list
-        // as they are, so a failed refresh leaves the journal on screen.
-        if (await _ctx.TryAsync(() => _ctx.Agent.InvokeAsync("audit.query", new { pin = _ctx.Pin, limit = 2000 })) is not JsonArray rows) return;
+        // Any failed call or non-array result returns false early and keeps the previous rows and
+        // list as they are, so a failed refresh leaves the journal on screen.
+        if (await _ctx.TryAsync(() => _ctx.Agent.InvokeAsync("audit.query", new { pin = _ctx.Pin, limit = 2000 })) is not JsonArray rows) return false;
         _rows = rows.Where(r => r is not null).Select(r => new AuditRow(r!)).ToList();
         Apply();
+        return true;
     }
 
     private void Apply()
@@ -65,7 +66,7 @@ public sealed partial class AuditView : UserControl
     /// until Loaded, so those events never filter an empty list.
     /// </summary>
     private void OnFilter(object sender, SelectionChangedEventArgs e) { if (_ready) Apply(); }
-    private async void OnRefresh(object sender, RoutedEventArgs e) { await LoadAsync(); _ctx.Toast("Journal actualisé."); }
+    private async void OnRefresh(object sender, RoutedEventArgs e) { if (await LoadAsync()) _ctx.Toast("Journal actualisé."); }
 
     private void OnClearFilters(object sender, RoutedEventArgs e)
     {
