@@ -116,7 +116,7 @@ public sealed class LocalBackend : IToolBackend
 }
 
 /// <summary>Conversion JsonElement → JsonObject pour les arguments MCP.</summary>
-public static class Convert2
+public static class McpArguments
 {
     public static JsonObject? ToObject(System.Collections.Generic.IDictionary<string, JsonElement>? args)
     {

@@ -215,7 +215,7 @@ public class Program
         {
             var p = ctx.Params ?? throw new ArgumentException("Paramètres manquants.");
             // A null argument dictionary is passed on as null arguments.
-            var result = await backend.CallAsync(p.Name, Convert2.ToObject(p.Arguments), ct);
+            var result = await backend.CallAsync(p.Name, McpArguments.ToObject(p.Arguments), ct);
             var content = new List<ContentBlock> { new TextContentBlock { Text = result.Message } };
             if (result.Data is not null)
             {
