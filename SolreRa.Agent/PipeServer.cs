@@ -8,10 +8,10 @@ using Microsoft.Extensions.Logging;
 namespace SolreRa.Agent;
 
 /// <summary>
-/// Expose les outils aux processus locaux (MVP §11.3) : un pipe nommé
+/// Expose les outils aux processus locaux : un pipe nommé
 /// (<c>PipeName</c> des options) où chaque connexion envoie des trames JSON-RPC. Le pipe
 /// est protégé par une DACL explicite : l'utilisateur du service dispose du contrôle
-/// total, les comptes de PipeClients (MVP §1.4) obtiennent l'accès en lecture/écriture,
+/// total, les comptes de PipeClients obtiennent l'accès en lecture/écriture,
 /// les accès réseau sont refusés.
 /// </summary>
 public sealed class PipeServer : BackgroundService

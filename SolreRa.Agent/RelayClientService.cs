@@ -9,18 +9,18 @@ using Microsoft.Extensions.Logging;
 namespace SolreRa.Agent;
 
 /// <summary>
-/// Connexion sortante vers le relais (MVP §14.3) : SignalR, clé d'appareil en en-tête
+/// Connexion sortante vers le relais : SignalR, clé d'appareil en en-tête
 /// HTTP. Le relais transmet des appels d'outils, puis des décisions d'approbation quand
 /// <c>RelayCanApprove</c> l'autorise. Les événements locaux (demandes, clôtures,
 /// politique) partent dès qu'une connexion est ouverte. Les appels passent par la
 /// <c>Gateway</c> locale.
 ///
-/// <para>Reconnexion avec backoff plafonné (MVP §15.7). Une URL non HTTPS (hors boucle
+/// <para>Reconnexion avec backoff plafonné. Une URL non HTTPS (hors boucle
 /// locale) est refusée : la clé d'appareil ne doit jamais circuler en clair.</para>
 /// </summary>
 public sealed class RelayClientService : BackgroundService
 {
-    /// <summary>Backoff de reconnexion (MVP §15.7) : 1, 2, 5, 10, 30, 60 s, plafonné à 60 s.</summary>
+    /// <summary>Backoff de reconnexion : 1, 2, 5, 10, 30, 60 s, plafonné à 60 s.</summary>
     private static readonly int[] BackoffSeconds = [1, 2, 5, 10, 30, 60];
 
     private readonly AgentState _state;
@@ -70,7 +70,7 @@ public sealed class RelayClientService : BackgroundService
             var signal = _configChanged = NewSignal();
 
             // Configuration lue à chaque tour : l'URL et la clé changent depuis l'icône
-            // de barre des tâches sans redémarrer l'Agent (MVP §1.4).
+            // de barre des tâches sans redémarrer l'Agent.
             var url = _state.Options.RelayUrl;
             var key = _state.DeviceKey;
             if (string.IsNullOrWhiteSpace(url) || string.IsNullOrEmpty(key))
@@ -171,7 +171,7 @@ public sealed class RelayClientService : BackgroundService
                 l.SetMinimumLevel(LogLevel.Debug);
             })
             .Build();
-        // ServerTimeout 60 s / KeepAliveInterval 15 s (MVP §15.7) : la détection de panne
+        // ServerTimeout 60 s / KeepAliveInterval 15 s : la détection de panne
         // ne doit pas dépendre de l'arrêt du relais.
         conn.ServerTimeout = TimeSpan.FromSeconds(60);
         conn.KeepAliveInterval = TimeSpan.FromSeconds(15);
@@ -197,7 +197,7 @@ public sealed class RelayClientService : BackgroundService
 
     private async Task HandleCallAsync(HubConnection conn, ToolCallRequest req)
     {
-        // Plafond du profil par appel (MVP §14.3) : le relais n'obtient jamais plus que
+        // Plafond du profil par appel : le relais n'obtient jamais plus que
         // RelayMaxProfile ; seul un plafond admin laisse choisir le profil.
         var max = _state.Options.RelayMaxProfile;
         // With an "admin" cap, a request without a profile gets the active one. With any other
@@ -229,7 +229,7 @@ public sealed class RelayClientService : BackgroundService
         // Profil de la liste d'outils : le profil actif si le plafond est admin, sinon le plafond.
         var profile = _state.Options.RelayMaxProfile.Equals("admin", StringComparison.OrdinalIgnoreCase)
             ? _state.Policy.Current.ActiveProfile : _state.Options.RelayMaxProfile;
-        // Liste d'outils pour le serveur MCP générique (MVP §14.3) : tout ce que
+        // Liste d'outils pour le serveur MCP générique : tout ce que
         // le profil autorise, pas seulement ce qui est appelable maintenant — un outil
         // d'écriture en attente d'approbation doit apparaître pour qu'on puisse le déclencher.
         var tools = _state.Gateway.Describe(profile)
@@ -252,7 +252,7 @@ public sealed class RelayClientService : BackgroundService
     private ApprovalRequestMessage ToMessage(ApprovalRequest r) => new(r.Id,
         _state.Options.DeviceId, r.CreatedAt, r.ExpiresAt, r.Profile, r.Origin, r.Tool, r.Summary, r.Arguments);
 
-    /// <summary>HTTPS exigé, sauf boucle locale (MVP §14.3 : la clé d'appareil ne doit jamais circuler en clair).</summary>
+    /// <summary>HTTPS exigé, sauf boucle locale (la clé d'appareil ne doit jamais circuler en clair).</summary>
     internal static bool IsAllowedUrl(string url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var u)
         && (u.Scheme == Uri.UriSchemeHttps || (u.Scheme == Uri.UriSchemeHttp && u.IsLoopback));
