@@ -80,7 +80,7 @@ public sealed class AgentRpcHandler
             // Chemin unique d'exécution : audit + profil + politique + approbation + exécution.
             case "tools.call":
             {
-                var tool = Str(p, "tool") ?? throw new RpcException(-32602, "« tool » manquant.");
+                var tool = Str(p, "tool") ?? throw new RpcException(RpcError.InvalidParams, "« tool » manquant.");
                 var arguments = p?["arguments"] as JsonObject;
                 var profile = Str(p, "profile");
                 // Changer de profil pour un appel exige le code parent.
@@ -111,7 +111,7 @@ public sealed class AgentRpcHandler
             case "approvals.decide":
                 RequirePin(p);
                 return _state.Approvals.Decide(new ApprovalDecision(
-                    Str(p, "id") ?? throw new RpcException(-32602, "« id » manquant."),
+                    Str(p, "id") ?? throw new RpcException(RpcError.InvalidParams, "« id » manquant."),
                     p?["approved"]?.GetValue<bool>() ?? false,
                     DecidedBy: "parent sur le PC",
                     Comment: Str(p, "comment")));
@@ -125,7 +125,7 @@ public sealed class AgentRpcHandler
                 // The document is deserialized with the shared JSON options before its keys are
                 // normalized.
                 var doc = p?["document"].Deserialize<PolicyDocument>(Json.Options)
-                    ?? throw new RpcException(-32602, "« document » manquant.");
+                    ?? throw new RpcException(RpcError.InvalidParams, "« document » manquant.");
                 // Profile, tool and command maps are rebuilt with case-insensitive keys, so
                 // lookups ignore the casing the client sent.
                 doc.Profiles = new(doc.Profiles, StringComparer.OrdinalIgnoreCase);
@@ -142,7 +142,7 @@ public sealed class AgentRpcHandler
                 {
                     // A rejected document becomes an invalid-params error, and no audit entry is
                     // written for it.
-                    throw new RpcException(-32602, ex.Message);
+                    throw new RpcException(RpcError.InvalidParams, ex.Message);
                 }
                 _state.Audit.Append(new AuditEntry(DateTimeOffset.UtcNow, "admin", "app", "policy.set",
                     null, "modifié", 0, null, $"profil actif : {doc.ActiveProfile}"));
@@ -177,7 +177,7 @@ public sealed class AgentRpcHandler
                 }
                 catch (ArgumentException ex)
                 {
-                    throw new RpcException(-32602, ex.Message);
+                    throw new RpcException(RpcError.InvalidParams, ex.Message);
                 }
 
             // --- Paramètres du poste (code requis pour la modification) ---
@@ -272,7 +272,7 @@ public sealed class AgentRpcHandler
                 return true;
 
             default:
-                throw new RpcException(-32601, $"Méthode inconnue : {method}");
+                throw new RpcException(RpcError.MethodNotFound, $"Méthode inconnue : {method}");
         }
     }
 
@@ -290,7 +290,7 @@ public sealed class AgentRpcHandler
     {
         if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri)
             || (uri.Scheme != Uri.UriSchemeHttps && (uri.Scheme != Uri.UriSchemeHttp || !uri.IsLoopback)))
-            throw new RpcException(-32602, "Adresse invalide : HTTPS obligatoire (http seulement en local).");
+            throw new RpcException(RpcError.InvalidParams, "Adresse invalide : HTTPS obligatoire (http seulement en local).");
         return uri.GetLeftPart(UriPartial.Path).TrimEnd('/');
     }
 
