@@ -45,9 +45,9 @@ public sealed partial class AuditView : UserControl
 
     private void Apply()
     {
-        var tool = Fn(ToolFilter);
-        var decision = Fn(DecisionFilter);
-        var origin = Fn(OriginFilter);
+        var tool = SelectedFilter(ToolFilter);
+        var decision = SelectedFilter(DecisionFilter);
+        var origin = SelectedFilter(OriginFilter);
         // Decision matches by prefix, ignoring case, so "refus" also keeps longer values that begin
         // with it. Origin matches one of its parts: the Agent writes the client kind, then the origin
         // it asked for ("app:web", "mcp:claude"), so "web" finds "app:web" and "app" finds all three
@@ -88,5 +88,5 @@ public sealed partial class AuditView : UserControl
     /// <summary>
     /// Null means no filter: the "Tous" entry or no selection.
     /// </summary>
-    private static string? Fn(ComboBox c) => c.SelectedItem is string s && s != All ? s : null;
+    private static string? SelectedFilter(ComboBox c) => c.SelectedItem is string s && s != All ? s : null;
 }

@@ -270,7 +270,7 @@ public sealed partial class TerminalWindow : Window
         var command = p?["command"]?.GetValue<string>() ?? "";
         var description = p?["description"]?.GetValue<string>() ?? "";
         var feedback = p?["feedback"]?.GetValue<string>();
-        var autoApproved = p?["needsParent"]?.GetValue<bool>() == true;
+        var parentApproved = p?["needsParent"]?.GetValue<bool>() == true;
 
         var reason = new TextBox
         {
@@ -310,7 +310,7 @@ public sealed partial class TerminalWindow : Window
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["MhSubtleBrush"],
             });
-        if (autoApproved)
+        if (parentApproved)
             panel.Children.Add(new TextBlock
             {
                 Text = "✔ Un parent a autorisé cette commande.",
