@@ -34,8 +34,8 @@ public sealed partial class AdminWindow : Window
         Closed += (_, _) => { _pin = ""; _idle.Stop(); };
         ((FrameworkElement)Content).Loaded += async (_, _) => await PrepareGateAsync();
         // Toute activité remet le compteur à zéro : on ne verrouille qu'au vrai repos.
-        ((UIElement)Content).PointerMoved += (_, _) => RestartIdle();
-        ((UIElement)Content).KeyDown += (_, _) => RestartIdle();
+        Content.PointerMoved += (_, _) => RestartIdle();
+        Content.KeyDown += (_, _) => RestartIdle();
     }
 
     private void RestartIdle()
